@@ -1,0 +1,9 @@
+# Builds both programs into bin/; `make test` builds and runs the tests.
+all:
+	dotnet build 001_part/AlvetroMedidor.csproj
+	dotnet build 002_part/AlvetroTimer.csproj
+
+test: all
+	dotnet test tests/Testes.csproj
+
+.PHONY: all test
