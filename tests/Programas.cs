@@ -12,6 +12,8 @@ internal sealed class Programas : IDisposable
 {
     public static readonly string Bin = AcharBin();
     public readonly string Pasta = Path.Combine(Path.GetTempPath(), "alvetro-" + Guid.NewGuid().ToString("N"));
+    // Environment variables given to every program this test starts.
+    public readonly Dictionary<string, string> Ambiente = new Dictionary<string, string>();
     private readonly List<Process> iniciados = new List<Process>();
 
     public Programas()
@@ -37,6 +39,10 @@ internal sealed class Programas : IDisposable
         info.RedirectStandardInput = true;
         info.RedirectStandardOutput = true;
         info.RedirectStandardError = true;
+        foreach (KeyValuePair<string, string> v in Ambiente)
+        {
+            info.Environment[v.Key] = v.Value;
+        }
         Process p = Process.Start(info);
         iniciados.Add(p);
         return p;
