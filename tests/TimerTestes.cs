@@ -80,8 +80,9 @@ public class TimerTestes
             JsonElement sempre = Programas.EsperarStatus(Path.Combine(programas.Pasta, "sempre", "modo-timer-status.json"), "ativo");
             Assert.Equal("todos os programas", sempre.GetProperty("jogo").GetString());
             Assert.Equal(0.5, sempre.GetProperty("timerAtualMs").GetDouble());
-            Assert.True(keepers[5].WaitForExit(15000));
-            Assert.Equal(0, keepers[5].ExitCode);
+            Process expirado = keepers[5];
+            Assert.True(expirado.WaitForExit(15000));
+            Assert.Equal(0, expirado.ExitCode);
         }
     }
 
