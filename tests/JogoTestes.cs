@@ -7,7 +7,6 @@ using Xunit;
 public class JogoTestes
 {
     private const string JOGO = @"SOFTWARE\Alvetro Boost\ModoJogo";
-    private const string KERNEL = @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel";
 
     // The nice value of a process: High is -11 and BelowNormal 10 under Mono.
     private static int Nice(Process p)
@@ -158,7 +157,7 @@ public class JogoTestes
         using (Programas programas = new Programas())
         {
             Servicos(programas);
-            programas.GravarValores(KERNEL, "<value name=\"GlobalTimerResolutionRequests\" type=\"int\">0</value>");
+            programas.GravarValores(Programas.KERNEL, "<value name=\"GlobalTimerResolutionRequests\" type=\"int\">0</value>");
             Assert.Equal(0, programas.Rodar("alvetro-timer.exe", "--global"));
             string ate = "ate=" + Programas.DaquiAUmaHora() + "\n";
             Process keeper = programas.Iniciar("alvetro-timer.exe",
@@ -175,7 +174,7 @@ public class JogoTestes
             Assert.Equal(0, programas.Rodar("alvetro-timer.exe", "--desfazer-tudo"));
             Assert.True(keeper.WaitForExit(5000));
             Assert.True(instancia.WaitForExit(5000));
-            Assert.Equal("0", programas.Valor(KERNEL, "GlobalTimerResolutionRequests"));
+            Assert.Equal("0", programas.Valor(Programas.KERNEL, "GlobalTimerResolutionRequests"));
             Assert.Empty(Directory.GetFiles(tarefas));
             Assert.False(Directory.Exists(programas.Chave(JOGO)));
         }

@@ -15,6 +15,7 @@ using Xunit;
 // starts, which end with it.
 internal sealed class Programas : IDisposable
 {
+    public const string KERNEL = @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel";
     public static readonly string Raiz = AcharRaiz();
     public static readonly string Bin = Path.Combine(Raiz, "bin");
     public readonly string Pasta = Path.Combine(Path.GetTempPath(), "alvetro-" + Guid.NewGuid().ToString("N"));

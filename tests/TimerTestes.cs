@@ -5,7 +5,6 @@ using Xunit;
 
 public class TimerTestes
 {
-    private const string KERNEL = @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel";
     private const string NOSSA = @"SOFTWARE\Alvetro Boost\ModoTimer";
 
     [Fact]
@@ -92,10 +91,10 @@ public class TimerTestes
         using (Programas programas = new Programas())
         {
             Assert.Equal(1, programas.Rodar("alvetro-timer.exe", "--global"));
-            programas.GravarValores(KERNEL, "<value name=\"GlobalTimerResolutionRequests\" type=\"int\">2</value>");
+            programas.GravarValores(Programas.KERNEL, "<value name=\"GlobalTimerResolutionRequests\" type=\"int\">2</value>");
             Assert.Equal(0, programas.Rodar("alvetro-timer.exe", "--global"));
             Assert.Equal(0, programas.Rodar("alvetro-timer.exe", "--global"));
-            Assert.Equal("1", programas.Valor(KERNEL, "GlobalTimerResolutionRequests"));
+            Assert.Equal("1", programas.Valor(Programas.KERNEL, "GlobalTimerResolutionRequests"));
             Assert.Equal("2", programas.Valor(NOSSA, "GlobalAntigo"));
 
             string cfg = programas.Config("timer", "ate=" + Programas.DaquiAUmaHora() + "\nsempre=1\n");
@@ -107,15 +106,15 @@ public class TimerTestes
             Assert.Equal(0, programas.Rodar("alvetro-timer.exe", "--desfazer"));
             Assert.True(keeper.WaitForExit(5000));
             Assert.False(File.Exists(tarefa));
-            Assert.Equal("2", programas.Valor(KERNEL, "GlobalTimerResolutionRequests"));
+            Assert.Equal("2", programas.Valor(Programas.KERNEL, "GlobalTimerResolutionRequests"));
             Assert.False(Directory.Exists(programas.Chave(NOSSA)));
 
             // Without a value to keep, --global notes "ausente" and --desfazer removes its own.
-            programas.GravarValores(KERNEL, "");
+            programas.GravarValores(Programas.KERNEL, "");
             Assert.Equal(0, programas.Rodar("alvetro-timer.exe", "--global"));
             Assert.Equal("ausente", programas.Valor(NOSSA, "GlobalAntigo"));
             Assert.Equal(0, programas.Rodar("alvetro-timer.exe", "--desfazer"));
-            Assert.Null(programas.Valor(KERNEL, "GlobalTimerResolutionRequests"));
+            Assert.Null(programas.Valor(Programas.KERNEL, "GlobalTimerResolutionRequests"));
         }
     }
 }
