@@ -179,16 +179,16 @@ internal static class AlvetroTimer
                 {
                     break;
                 }
-                DateTime hoje = File.GetLastWriteTimeUtc(arqConfig);
+                DateTime horaArquivo = File.GetLastWriteTimeUtc(arqConfig);
                 // The config is re-read only when its write time changes. A parse failure keeps
                 // the last good config. If there has never been a good one, the loop exits.
-                if (cfg == null || hoje != cfgHora)
+                if (cfg == null || horaArquivo != cfgHora)
                 {
                     Config novo = LerConfig(arqConfig);
                     if (novo != null)
                     {
                         cfg = novo;
-                        cfgHora = hoje;
+                        cfgHora = horaArquivo;
                     }
                     if (cfg == null)
                     {
@@ -759,14 +759,14 @@ internal static class AlvetroTimer
                 {
                     break;
                 }
-                DateTime hoje = File.GetLastWriteTimeUtc(arqConfig);
-                if (cfg == null || hoje != cfgHora)
+                DateTime horaArquivo = File.GetLastWriteTimeUtc(arqConfig);
+                if (cfg == null || horaArquivo != cfgHora)
                 {
                     CfgJogo novo = LerCfgJogo(arqConfig);
                     if (novo != null)
                     {
                         cfg = novo;
-                        cfgHora = hoje;
+                        cfgHora = horaArquivo;
                     }
                     if (cfg == null)
                     {
@@ -780,7 +780,7 @@ internal static class AlvetroTimer
                 }
                 DateTime agoraHora = DateTime.UtcNow;
                 string jogoAgora = null;
-                var livesNaVolta = new HashSet<int>();
+                var vivosNaVolta = new HashSet<int>();
                 var processos = System.Diagnostics.Process.GetProcesses();
                 try
                 {
@@ -791,7 +791,7 @@ internal static class AlvetroTimer
                         {
                             continue;
                         }
-                        livesNaVolta.Add(pid);
+                        vivosNaVolta.Add(pid);
                         string nome = NomeDe(p);
                         // Processes matching NUNCA_MEXER are never marked as games or changed,
                         // even if the config lists them.
@@ -912,7 +912,7 @@ internal static class AlvetroTimer
                 var mortos = new List<int>();
                 foreach (int pid in cache.Keys)
                 {
-                    if (!livesNaVolta.Contains(pid))
+                    if (!vivosNaVolta.Contains(pid))
                     {
                         mortos.Add(pid);
                     }
@@ -1110,8 +1110,8 @@ internal static class AlvetroTimer
 
     private static void DesfazerDiario()
     {
-        string[] ante = null;
-        string[] serv = null;
+        string[] processos = null;
+        string[] servicos = null;
         try
         {
             using (var k = Registry.LocalMachine.OpenSubKey(CHAVE_JOGO))
@@ -1120,21 +1120,21 @@ internal static class AlvetroTimer
                 {
                     return;
                 }
-                ante = k.GetValue("Processos") as string[];
-                serv = k.GetValue("Servicos") as string[];
+                processos = k.GetValue("Processos") as string[];
+                servicos = k.GetValue("Servicos") as string[];
             }
         }
         catch
         {
             return;
         }
-        if (ante != null)
+        if (processos != null)
         {
             // Entries are undone newest first, so when one PID was recorded twice the oldest
             // entry, which holds the state before any change, is applied last and wins.
-            for (int i = ante.Length - 1; i >= 0; i--)
+            for (int i = processos.Length - 1; i >= 0; i--)
             {
-                string[] campos = ante[i].Split('|');
+                string[] campos = processos[i].Split('|');
                 if (campos.Length < 4)
                 {
                     continue;
@@ -1178,9 +1178,9 @@ internal static class AlvetroTimer
             }
         }
         var falhasServ = new List<string>();
-        if (serv != null)
+        if (servicos != null)
         {
-            foreach (string s in serv)
+            foreach (string s in servicos)
             {
                 if (!SERVICOS_PAUSAVEIS.Contains(s) || falhasServ.Contains(s))
                 {
