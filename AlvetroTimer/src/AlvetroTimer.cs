@@ -4,8 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Principal;
+using System.ServiceProcess;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -119,8 +118,8 @@ internal static class AlvetroTimer
         public string Status;
     }
 
-    private static readonly System.Collections.Generic.HashSet<string> SERVICOS_PAUSAVEIS =
-        new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> SERVICOS_PAUSAVEIS =
+        new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "WSearch", "SysMain", "DiagTrack", "Spooler"
         };
@@ -157,7 +156,7 @@ internal static class AlvetroTimer
             }
             try
             {
-                System.Diagnostics.Process.GetCurrentProcess().PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal;
+                Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.BelowNormal;
             }
             catch
             {
@@ -477,7 +476,7 @@ internal static class AlvetroTimer
         sb.Append("\"jogo\":").Append(jogo == null ? "null" : "\"" + Json(jogo) + "\"").Append(",");
         sb.Append("\"desde\":").Append(desde == DateTime.MinValue ? "null" : "\"" + desde.ToString("o") + "\"").Append(",");
         sb.Append("\"timerAtualMs\":").Append(timerMs.ToString("0.####", CultureInfo.InvariantCulture)).Append(",");
-        sb.Append("\"pid\":").Append(System.Diagnostics.Process.GetCurrentProcess().Id).Append(",");
+        sb.Append("\"pid\":").Append(Process.GetCurrentProcess().Id).Append(",");
         sb.Append("\"ts\":\"").Append(DateTime.UtcNow.ToString("o")).Append("\"}");
         EscreverSeguro(arq, sb.ToString());
     }
@@ -582,7 +581,7 @@ internal static class AlvetroTimer
 
     private static int Desfazer()
     {
-        int eu = System.Diagnostics.Process.GetCurrentProcess().Id;
+        int eu = Process.GetCurrentProcess().Id;
         int jogo = PidDoJogo();
         foreach (Process p in Process.GetProcessesByName("alvetro-timer"))
         {
@@ -649,7 +648,7 @@ internal static class AlvetroTimer
 
     private static int DesfazerTudo()
     {
-        int eu = System.Diagnostics.Process.GetCurrentProcess().Id;
+        int eu = Process.GetCurrentProcess().Id;
         foreach (Process p in Process.GetProcessesByName("alvetro-timer"))
         {
             try
@@ -703,14 +702,14 @@ internal static class AlvetroTimer
             }
             try
             {
-                System.Diagnostics.Process.GetCurrentProcess().PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal;
+                Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.BelowNormal;
             }
             catch { }
             IsentarPowerThrottling();
             // Undoes any journal left over from a previous instance that crashed, before new
             // changes are recorded on top of it.
             DesfazerDiario();
-            var eu = System.Diagnostics.Process.GetCurrentProcess();
+            var eu = Process.GetCurrentProcess();
             try
             {
                 // Pid together with PidInicio identifies this instance, so PidDoJogo can tell it
@@ -781,7 +780,7 @@ internal static class AlvetroTimer
                 DateTime agoraHora = DateTime.UtcNow;
                 string jogoAgora = null;
                 var vivosNaVolta = new HashSet<int>();
-                var processos = System.Diagnostics.Process.GetProcesses();
+                var processos = Process.GetProcesses();
                 try
                 {
                     foreach (var p in processos)
@@ -981,7 +980,7 @@ internal static class AlvetroTimer
         }
     }
 
-    private static string NomeDe(System.Diagnostics.Process p)
+    private static string NomeDe(Process p)
     {
         try
         {
@@ -994,17 +993,17 @@ internal static class AlvetroTimer
     }
 
     // Afinidade: tira o nucleo 0 do jogo.
-    private static void Subir(System.Diagnostics.Process p, string nome, CfgJogo cfg, List<string> falhas)
+    private static void Subir(Process p, string nome, CfgJogo cfg, List<string> falhas)
     {
         try
         {
             long inicio = p.StartTime.ToFileTimeUtc();
-            System.Diagnostics.ProcessPriorityClass original = p.PriorityClass;
+            ProcessPriorityClass original = p.PriorityClass;
             long original_aff = 0;
             long novo_aff = 0;
             // Only done with at least 4 logical processors, so that removing one core leaves most
             // of the CPU to the game.
-            if (cfg.Afinidade && System.Environment.ProcessorCount >= 4)
+            if (cfg.Afinidade && Environment.ProcessorCount >= 4)
             {
                 long todos = p.ProcessorAffinity.ToInt64();
                 // Clears bit 0, so the game does not run on core 0. Example: mask 0xFF (8 cores)
@@ -1021,8 +1020,8 @@ internal static class AlvetroTimer
             }
 
             bool sobe = cfg.Prioridade
-                && original != System.Diagnostics.ProcessPriorityClass.High
-                && original != System.Diagnostics.ProcessPriorityClass.RealTime;
+                && original != ProcessPriorityClass.High
+                && original != ProcessPriorityClass.RealTime;
             // Nothing is recorded when there is nothing to change. This keeps the journal free of
             // no-op entries.
             if (!sobe && novo_aff == 0)
@@ -1035,11 +1034,11 @@ internal static class AlvetroTimer
             Anotar("Processos", p.Id + "|" + inicio + "|" + ((int)original) + "|" + original_aff + "|" + nome);
             if (sobe)
             {
-                p.PriorityClass = System.Diagnostics.ProcessPriorityClass.High;
+                p.PriorityClass = ProcessPriorityClass.High;
             }
             if (novo_aff != 0)
             {
-                p.ProcessorAffinity = new System.IntPtr(novo_aff);
+                p.ProcessorAffinity = new IntPtr(novo_aff);
             }
         }
         catch
@@ -1051,22 +1050,22 @@ internal static class AlvetroTimer
         }
     }
 
-    private static void Baixar(System.Diagnostics.Process p, string nome)
+    private static void Baixar(Process p, string nome)
     {
         try
         {
-            System.Diagnostics.ProcessPriorityClass original = p.PriorityClass;
+            ProcessPriorityClass original = p.PriorityClass;
             // Processes already at Idle or BelowNormal are left alone and not recorded. Restoring
             // them would be a no-op, and this way a lower class is never raised.
-            if (original == System.Diagnostics.ProcessPriorityClass.Idle ||
-                original == System.Diagnostics.ProcessPriorityClass.BelowNormal)
+            if (original == ProcessPriorityClass.Idle ||
+                original == ProcessPriorityClass.BelowNormal)
             {
                 return;
             }
             // The journal is written before lowering, for the same crash-recovery reason as in
             // Subir. Affinity is recorded as 0 because it is never changed here.
             Anotar("Processos", p.Id + "|" + p.StartTime.ToFileTimeUtc() + "|" + ((int)original) + "|0|" + nome);
-            p.PriorityClass = System.Diagnostics.ProcessPriorityClass.BelowNormal;
+            p.PriorityClass = ProcessPriorityClass.BelowNormal;
         }
         catch { }
     }
@@ -1081,12 +1080,12 @@ internal static class AlvetroTimer
             }
             try
             {
-                using (var sc = new System.ServiceProcess.ServiceController(s))
+                using (var sc = new ServiceController(s))
                 {
                     // Only services that are running and can be stopped get paused. A stopped
                     // service is never recorded, so undo will not start something the user had
                     // off.
-                    if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Running
+                    if (sc.Status != ServiceControllerStatus.Running
                         || !sc.CanStop)
                     {
                         continue;
@@ -1097,7 +1096,7 @@ internal static class AlvetroTimer
                     sc.Stop();
                     try
                     {
-                        sc.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped,
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped,
                             TimeSpan.FromSeconds(8));
                     }
                     catch { }
@@ -1151,7 +1150,7 @@ internal static class AlvetroTimer
                 }
                 try
                 {
-                    using (var p = System.Diagnostics.Process.GetProcessById(pid))
+                    using (var p = Process.GetProcessById(pid))
                     {
                         // A PID can be reused after the process exits. Comparing the recorded
                         // start time makes sure only the same process is restored. A different
@@ -1160,17 +1159,17 @@ internal static class AlvetroTimer
                         {
                             continue;
                         }
-                        if (Enum.IsDefined(typeof(System.Diagnostics.ProcessPriorityClass), classe)
-                            && classe != (int)System.Diagnostics.ProcessPriorityClass.RealTime)
+                        if (Enum.IsDefined(typeof(ProcessPriorityClass), classe)
+                            && classe != (int)ProcessPriorityClass.RealTime)
                         {
-                            p.PriorityClass = (System.Diagnostics.ProcessPriorityClass)classe;
+                            p.PriorityClass = (ProcessPriorityClass)classe;
                         }
                         // Zero means the affinity was not changed (Baixar always writes 0, and
                         // Subir writes 0 when it skips affinity), so only positive masks are
                         // restored.
                         if (aff > 0)
                         {
-                            p.ProcessorAffinity = new System.IntPtr(aff);
+                            p.ProcessorAffinity = new IntPtr(aff);
                         }
                     }
                 }
@@ -1188,16 +1187,16 @@ internal static class AlvetroTimer
                 }
                 try
                 {
-                    using (var sc = new System.ServiceProcess.ServiceController(s))
+                    using (var sc = new ServiceController(s))
                     {
                         // If a service is still stopping from a pause, Start would fail, so wait
                         // for it to finish stopping first.
-                        if (sc.Status == System.ServiceProcess.ServiceControllerStatus.StopPending)
+                        if (sc.Status == ServiceControllerStatus.StopPending)
                         {
                             try
                             {
                                 sc.WaitForStatus(
-                                    System.ServiceProcess.ServiceControllerStatus.Stopped,
+                                    ServiceControllerStatus.Stopped,
                                     TimeSpan.FromSeconds(15));
                             }
                             catch { }
@@ -1205,26 +1204,26 @@ internal static class AlvetroTimer
                         sc.Refresh();
                         // A service the user disabled in the meantime is not started again, and it
                         // does not count as a failure.
-                        if (sc.StartType == System.ServiceProcess.ServiceStartMode.Disabled)
+                        if (sc.StartType == ServiceStartMode.Disabled)
                         {
                             continue;
                         }
-                        if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
+                        if (sc.Status == ServiceControllerStatus.Stopped)
                         {
                             sc.Start();
                         }
                         try
                         {
                             sc.WaitForStatus(
-                                System.ServiceProcess.ServiceControllerStatus.Running,
+                                ServiceControllerStatus.Running,
                                 TimeSpan.FromSeconds(15));
                         }
                         catch { }
                         sc.Refresh();
                         // StartPending is accepted as success, because slow services may still be
                         // starting after the 15 s wait.
-                        if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Running
-                            && sc.Status != System.ServiceProcess.ServiceControllerStatus.StartPending)
+                        if (sc.Status != ServiceControllerStatus.Running
+                            && sc.Status != ServiceControllerStatus.StartPending)
                         {
                             falhasServ.Add(s);
                         }
@@ -1312,7 +1311,7 @@ internal static class AlvetroTimer
                     return 0;
                 }
                 int pid = (int)pidV;
-                using (var p = System.Diagnostics.Process.GetProcessById(pid))
+                using (var p = Process.GetProcessById(pid))
                 {
                     // A matching name and start time confirm the PID still belongs to the
                     // game-mode instance.
@@ -1334,11 +1333,11 @@ internal static class AlvetroTimer
     private static int DesfazerJogo()
     {
         int outro = PidDoJogo();
-        if (outro != 0 && outro != System.Diagnostics.Process.GetCurrentProcess().Id)
+        if (outro != 0 && outro != Process.GetCurrentProcess().Id)
         {
             try
             {
-                using (var p = System.Diagnostics.Process.GetProcessById(outro))
+                using (var p = Process.GetProcessById(outro))
                 {
                     p.Kill();
                     p.WaitForExit(INTERVALO_MS);
@@ -1448,7 +1447,7 @@ internal static class AlvetroTimer
         sb.Append("\"vistos\":").Append(ListaJson(vistos)).Append(",");
         // The timer is reported as held only while a session is active.
         sb.Append("\"timer\":").Append(cfg.Timer && estado == "ativo" ? "true" : "false").Append(",");
-        sb.Append("\"pid\":").Append(System.Diagnostics.Process.GetCurrentProcess().Id).Append(",");
+        sb.Append("\"pid\":").Append(Process.GetCurrentProcess().Id).Append(",");
         sb.Append("\"ts\":\"").Append(DateTime.UtcNow.ToString("o")).Append("\"}");
         EscreverSeguro(arq, sb.ToString());
     }
