@@ -739,6 +739,7 @@ internal static class AlvetroTimer
             var vistos = new List<string>();
             bool ativo = false;
             bool segurado = false;
+            uint resAtual = 0;
             string jogo = null;
             string estadoSalvo = "desligado";
             DateTime desde = DateTime.MinValue;
@@ -832,6 +833,7 @@ internal static class AlvetroTimer
                             if (cfg.Timer)
                             {
                                 Segurar(cfg.Resolucao);
+                                resAtual = cfg.Resolucao;
                                 segurado = true;
                             }
                         }
@@ -933,7 +935,7 @@ internal static class AlvetroTimer
                     {
                         if (segurado)
                         {
-                            Soltar(cfg.Resolucao);
+                            Soltar(resAtual);
                             segurado = false;
                         }
                         DesfazerDiario();
@@ -962,10 +964,10 @@ internal static class AlvetroTimer
             finally
             {
                 // cfg.Resolucao can have changed through a config reload since the timer was held.
-                // Release uses the current value.
+                // Release uses the held value, since a set call must be undone with the same value.
                 if (segurado && cfg != null)
                 {
-                    Soltar(cfg.Resolucao);
+                    Soltar(resAtual);
                 }
                 DesfazerDiario();
                 ApagarValorJogo("Pid");
